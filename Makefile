@@ -1,0 +1,14 @@
+# `make` builds the stand-ins in stubs/ and the three parts; `make test` builds and runs the tests.
+STUBS :=
+
+build: $(STUBS)
+	dotnet build MediaSOS.sln
+
+stubs/bin/lib%.so: stubs/%.c
+	mkdir -p stubs/bin
+	gcc -shared -fPIC -Wall -Wextra -o $@ $<
+
+test: build
+	LD_LIBRARY_PATH=$(CURDIR)/stubs/bin dotnet test MediaSOS.sln --no-build
+
+.PHONY: build test
