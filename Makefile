@@ -1,5 +1,5 @@
 # `make` builds the stand-ins in stubs/ and the three parts; `make test` builds and runs the tests.
-STUBS := stubs/bin/libole32.so stubs/bin/libuser32.so
+STUBS := stubs/bin/libole32.so stubs/bin/libuser32.so stubs/bin/libkernel32.so
 
 build: $(STUBS)
 	dotnet build MediaSOS.sln
