@@ -50,11 +50,12 @@ namespace MediaSOS.Tests
                 RemoveListener(listener);
             }
 
-            string[] lines = File.ReadAllLines(Path.Combine(folder, "test.0.log"));
-            Assert.Equal(new[] { "plain message", "conditional message" }, lines.Select(line => line.Split(new[] { ", " }, 4, StringSplitOptions.None)[3]));
+            string[][] lines = File.ReadAllLines(Path.Combine(folder, "test.0.log"))
+                .Select(line => line.Split(new[] { ", " }, 4, StringSplitOptions.None)).ToArray();
+            Assert.Equal(new[] { "plain message", "conditional message" }, lines.Select(fields => fields[3]));
             string ids = string.Format("{0}/{1}", Process.GetCurrentProcess().Id, Thread.CurrentThread.ManagedThreadId);
             string caller = typeof(CustomTraceListenerTests).FullName + "." + nameof(WriteLineAndWriteLineIfEachGiveTimeIdsCallerAndMessage);
-            foreach (string[] fields in lines.Select(line => line.Split(new[] { ", " }, 4, StringSplitOptions.None)))
+            foreach (string[] fields in lines)
             {
                 DateTime time = DateTime.ParseExact(fields[0], "s", CultureInfo.InvariantCulture);
                 Assert.InRange(time, start, DateTime.Now);
