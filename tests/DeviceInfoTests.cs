@@ -22,13 +22,13 @@ namespace MediaSOS.Tests
         public void AnIPodGivesItsIdentityAndTheXmlOfAllItsVendorPages()
         {
             string xml = "<?xml version=\"1.0\"?><plist>" + new string('x', 600) + "</plist>";
-            string folder = DeviceFolder("Apple", "iPod", "000A27001B2C3D4E  ", xml);
+            string folder = DeviceFolder("Apple", "iPod classic", "000A27001B2C3D4E  ", xml);
 
             using (DeviceInfo device = DeviceInfo.TryCreate(folder + "/"))
             {
                 Assert.NotNull(device);
                 Assert.Equal("Apple", device.Vendor);
-                Assert.Equal("iPod", device.Product);
+                Assert.Equal("iPod classic", device.Product);
                 Assert.Equal("000A27001B2C3D4E", device.SerialNumber);
                 Assert.Equal(600, device.DeviceXml.DocumentElement.InnerText.Length);
             }

@@ -135,12 +135,13 @@ namespace Sollaza.MediaSOS.RemovableDiskService
             public byte Reserved2;
 
             public byte Misc7;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)]
-            public String Vendor;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)]
-            public String Product;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)]
-            public String Revision;
+            // Byte arrays, as a ByValTStr field would drop its last character for the terminator.
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+            public Byte[] Vendor;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+            public Byte[] Product;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+            public Byte[] Revision;
 
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 20)]
             public byte[] VendorSpecific;
@@ -288,7 +289,10 @@ namespace Sollaza.MediaSOS.RemovableDiskService
                 return false;
             }
 
-            return device.IsRecognized;
+            using (device)
+            {
+                return device.IsRecognized;
+            }
         }
 
         private bool IsRecognized
@@ -483,8 +487,8 @@ namespace Sollaza.MediaSOS.RemovableDiskService
             // Vendor starts at byte 8 of the response, right after the 8 header bytes.
             InquiryHeader header = StructFromBytes<InquiryHeader>(inquiry);
 
-            Vendor = header.Vendor.Trim();
-            Product = header.Product.Trim();
+            Vendor = Encoding.ASCII.GetString(header.Vendor).Trim(new Char[] { ' ', '\0' });
+            Product = Encoding.ASCII.GetString(header.Product).Trim(new Char[] { ' ', '\0' });
         }
     }
 }
