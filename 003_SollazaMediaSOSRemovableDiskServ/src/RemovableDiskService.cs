@@ -66,11 +66,12 @@ namespace Sollaza.MediaSOS.RemovableDiskService
 		{
 			Trace.TraceInformation("RemovableDiskService: Starting service.");
 
+			// Starts signaled, so the first WaitOne returns at once and a second scan follows the
+			// startup scan. Made before registering, as a device event may come at once.
+			_workerThreadWakeEvent = new AutoResetEvent(true);
+
 			RegisterForNotifications();
 
-			// Starts signaled, so the first WaitOne returns at once and a second scan follows the
-			// startup scan.
-			_workerThreadWakeEvent = new AutoResetEvent(true);
 			_workerThread = new Thread(WorkerThreadProc);
 			_workerThread.Start();
 		}
@@ -91,8 +92,6 @@ namespace Sollaza.MediaSOS.RemovableDiskService
 		{
 			Trace.TraceInformation("RemovableDiskService: Stopping service.");
 
-			// Clears every disk entry so none stay listed while the service is stopped.
-			DeleteVolumeInformation();
 			UnregisterForNotifications();
 
 			if (_workerThread != null)
@@ -103,6 +102,10 @@ namespace Sollaza.MediaSOS.RemovableDiskService
 				_workerThreadWakeEvent.Set();
 				_workerThread.Join();
 			}
+
+			// Clears every disk entry so none stay listed while the service is stopped; after the
+			// worker has ended, so no scan of its writes them again.
+			DeleteVolumeInformation();
 
 			if (_workerThreadWakeEvent != null)
 			{
