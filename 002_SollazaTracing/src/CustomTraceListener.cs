@@ -85,10 +85,11 @@ namespace Sollaza.Tracing {
         public override void Close() {
             // Lock until done so multiple threads don't access the trace listener at the same time and close/open/close/open... .
             lock(this) {
-                // The writer is not set to null, so a write after Close reuses the closed writer
-                // instead of reopening.
-                if (_writer != null)
+                // The writer is set to null, so a write after Close reopens the log.
+                if (_writer != null) {
                     _writer.Close();
+                    _writer = null;
+                }
             }
 
             base.Close();
