@@ -352,7 +352,7 @@ namespace Sollaza.MediaSOS.RemovableDiskService
                 // Pack = 1 on CDB6INQUIRY3 makes this 6, the length of an INQUIRY command.
                 sptd.CdbLength = (Byte)Marshal.SizeOf(inquiryCdb);
                 sptd.DataIn = SCSI_IOCTL_DATA_IN;
-                sptd.DataTransferLength = (Byte)response.Length;
+                sptd.DataTransferLength = (UInt32)response.Length;
                 // Timeout for the command, in seconds.
                 sptd.TimeOutValue = 5;
                 sptd.DataBuffer = pinnedResponse.AddrOfPinnedObject();
@@ -401,8 +401,7 @@ namespace Sollaza.MediaSOS.RemovableDiskService
 
         private Byte[] GetPage(Byte pageCode, Boolean isVitalPage)
         {
-            Byte[] inquiryResponse = SendInquiry(pageCode, isVitalPage);
-            return inquiryResponse;
+            return SendInquiry(pageCode, isVitalPage);
         }
 
         public void Dispose()
@@ -459,8 +458,7 @@ namespace Sollaza.MediaSOS.RemovableDiskService
             // If no pages are listed, DeviceXml stays null.
             if (xmlData.Length > 0)
             {
-                String result = xmlData.ToString();
-                using (var sr = new StringReader(result))
+                using (var sr = new StringReader(xmlData.ToString()))
                 {
                     var xmlSettings = new XmlReaderSettings();
                     xmlSettings.ValidationType = ValidationType.None;
