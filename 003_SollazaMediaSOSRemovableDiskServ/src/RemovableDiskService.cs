@@ -121,8 +121,7 @@ namespace Sollaza.MediaSOS.RemovableDiskService
 			// http://msdn.microsoft.com/en-us/library/aa363431(v=VS.85).aspx
 			// http://www.pinvoke.net/default.aspx/Enums/DBTDEVTYP.html
 
-			DEV_BROADCAST_DEVICEINTERFACE deviceInterface;
-			deviceInterface = new DEV_BROADCAST_DEVICEINTERFACE();
+			DEV_BROADCAST_DEVICEINTERFACE deviceInterface = new DEV_BROADCAST_DEVICEINTERFACE();
 			// Must be the marshalled size, including the 255-character name buffer.
 			deviceInterface.dbcc_size = Marshal.SizeOf(deviceInterface);
 			deviceInterface.dbcc_devicetype = DBT_DEVTYP.DEVICEINTERFACE;
