@@ -152,7 +152,7 @@ namespace Sollaza.Tracing {
         }
 
 
-        object GetPidTid() {
+        string GetPidTid() {
             if (AddPidTid) {
                 // It is necessary to include the PID to prevent TID overlaps.
                 return string.Format("{0}/{1}", Process.GetCurrentProcess().Id, Thread.CurrentThread.ManagedThreadId);
